@@ -1,0 +1,28 @@
+using System;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.IO.Compression;
+using System.Net.Sockets;
+using System.Windows.Forms;
+
+namespace AutoUpdateApp
+{
+    /// <summary>
+    /// Plain field holder with no validation; unset strings and Skins stay null, rectangles stay
+    /// Rectangle.Empty.
+    /// </summary>
+    internal sealed class UiSpec
+    {
+        public string Id, Text, Type, Style;
+        public string Asset, Icon, View;
+        public int X, Y, W, H;
+        public int Tab;
+        public float FontPx;
+        public bool Bold, Italic;
+        public string Align;
+        public Rectangle IconRect;
+        public Rectangle TextRect;
+        public Rectangle ArrowRect;
+        public string[] Skins;
+    }
+}
