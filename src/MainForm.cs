@@ -63,7 +63,7 @@ namespace AutoUpdateApp
         private CheckBox chkHide3;
         private CheckBox chkHide4;
 
-        private string baseUrl = "http://updates.example/taigame/";
+        private string baseUrl = System.Configuration.ConfigurationManager.AppSettings["BaseUrl"];
         private string homeUrl = "https://home.example";
         private string gameExe = "game.exe";
         private Color bgDark = Color.FromArgb(26, 26, 26);

@@ -1,0 +1,5 @@
+namespace AutoUpdateApp
+{
+    /// <summary>Receives one line of an update's log.</summary>
+    internal delegate void TransferLog(string text);
+}
