@@ -12,9 +12,10 @@ namespace AutoUpdate.Tests
     /// <summary>Opens the launcher as Program does and reaches into it the way its handlers do.</summary>
     internal static class Launcher
     {
-        public static MainForm Open()
+        public static MainForm Open(Action<MainForm> beforeShow = null)
         {
             var form = new MainForm();
+            if (beforeShow != null) beforeShow(form);
             form.Show();
             Application.DoEvents();
             return form;
