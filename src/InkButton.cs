@@ -48,6 +48,7 @@ namespace AutoUpdateApp
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
+            // Painted here as well: Mono's DrawToBitmap, which the preview uses, skips it otherwise.
             OnPaintBackground(e);
             g.SmoothingMode = SmoothingMode.AntiAlias;
             g.InterpolationMode = InterpolationMode.HighQualityBicubic;

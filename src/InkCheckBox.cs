@@ -21,6 +21,7 @@ namespace AutoUpdateApp
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
+            // Painted here as well: Mono's DrawToBitmap, which the preview uses, skips it otherwise.
             OnPaintBackground(e);
             g.SmoothingMode = SmoothingMode.AntiAlias;
             Color ink = Enabled ? ForeColor : InkPaint.Muted;

@@ -38,9 +38,14 @@ namespace AutoUpdateApp
             try
             {
                 log("Đang tải: " + path);
-                using (var file = new FileStream(temp, FileMode.Create, FileAccess.ReadWrite)) ReliableTransfer.Download(src, file, progress, log, policy);
-                if (strict && expectedSize >= 0 && new FileInfo(temp).Length != expectedSize)
-                    throw new IOException("Sai kích thước: cần " + expectedSize + " byte, nhận " + new FileInfo(temp).Length + " byte.");
+                long got;
+                using (var file = new FileStream(temp, FileMode.Create, FileAccess.ReadWrite))
+                {
+                    ReliableTransfer.Download(src, file, progress, log, policy);
+                    got = file.Length;
+                }
+                if (strict && expectedSize >= 0 && got != expectedSize)
+                    throw new IOException("Sai kích thước: cần " + expectedSize + " byte, nhận " + got + " byte.");
                 if (strict && expectedSha != null && Sha256Of(temp) != expectedSha)
                     throw new IOException("Sai SHA256.");
                 CheckStructure(temp, path);
