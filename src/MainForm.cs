@@ -246,8 +246,9 @@ namespace AutoUpdateApp
                     var settingsNode = doc.SelectSingleNode("//Settings");
                     if (settingsNode != null)
                     {
-                        if (settingsNode["HomeUrl"] != null) homeUrl = settingsNode["HomeUrl"].InnerText;
-                        if (settingsNode["GameExe"] != null) gameExe = settingsNode["GameExe"].InnerText;
+                        Uri home;
+                        if (settingsNode["HomeUrl"] != null && Uri.TryCreate(settingsNode["HomeUrl"].InnerText.Trim(), UriKind.Absolute, out home) && (home.Scheme == Uri.UriSchemeHttp || home.Scheme == Uri.UriSchemeHttps)) homeUrl = home.AbsoluteUri;
+                        if (settingsNode["GameExe"] != null) { string exe = settingsNode["GameExe"].InnerText; try { UpdateFiles.Resolve(AppDomain.CurrentDomain.BaseDirectory, exe); gameExe = exe; } catch (IOException) { } }
                     }
                 }
                 Log("Đã kết nối máy chủ thành công.");

@@ -45,6 +45,13 @@ namespace AutoUpdate.Tests
                 Assert.Equal("client.exe", Launcher.Get<string>(form, "gameExe"));
                 Assert.Equal("http://home.test/", Launcher.Get<string>(form, "homeUrl"));
             }
+            server.Files["version.xml"] = Encoding.UTF8.GetBytes("<Update><Settings><HomeUrl>notes.txt</HomeUrl><GameExe>../client.exe</GameExe></Settings></Update>");
+            using (var form = Open())
+            {
+                Launcher.PumpUntil(() => form.Controls["log"].Text.Contains("Đã kết nối máy chủ thành công."));
+                Assert.Equal("game.exe", Launcher.Get<string>(form, "gameExe"));
+                Assert.Equal("https://home.example", Launcher.Get<string>(form, "homeUrl"));
+            }
             server.Dispose();
             using (var form = Open())
             {
