@@ -649,6 +649,7 @@ namespace AutoUpdateApp
                         {
                             w.ReportProgress(0, "log:Loi: Khong tim thay cua so game sau 30s.");
                             try { gameProc.Kill(); } catch { }
+                            gameProc.Dispose();
                             retryCount++;
                             continue;
                         }
@@ -697,14 +698,17 @@ namespace AutoUpdateApp
                             else
                             {
                                 w.ReportProgress(0, "log:Acc " + acc + " dang offline hoac dang nhap that bai.");
+                                try { gameProc.Kill(); } catch { }
                                 retryCount++;
                             }
                         }
                         catch
                         {
                             w.ReportProgress(0, "log:Acc " + acc + " dang offline hoac dang nhap that bai.");
+                            try { gameProc.Kill(); } catch { }
                             retryCount++;
                         }
+                        gameProc.Dispose();
                     }
 
                     if (!loginSuccess)
