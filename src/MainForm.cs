@@ -757,21 +757,26 @@ namespace AutoUpdateApp
                 return false;
             }
             string[] lines = File.ReadAllLines(configPath);
-            bool inClientSection = false;
+            bool inClientSection = false, written = false;
+            int clientLine = -1;
             for (int i = 0; i < lines.Length; i++)
             {
                 string line = lines[i].Trim();
                 if (line.StartsWith("[") && line.EndsWith("]"))
                 {
                     inClientSection = line.Equals("[Client]", StringComparison.OrdinalIgnoreCase);
+                    if (inClientSection) clientLine = i;
                     continue;
                 }
                 if (inClientSection && line.StartsWith("WideWindow=", StringComparison.OrdinalIgnoreCase))
                 {
                     lines[i] = "WideWindow=" + wideWindow;
+                    written = true;
                 }
             }
-            File.WriteAllLines(configPath, lines);
+            var output = new List<string>(lines);
+            if (!written) { if (clientLine < 0) { output.Add("[Client]"); clientLine = output.Count - 1; } output.Insert(clientLine + 1, "WideWindow=" + wideWindow); }
+            File.WriteAllLines(configPath, output);
             SelectResolution(wideWindow == 1);
             return true;
         }
