@@ -590,6 +590,7 @@ namespace AutoUpdateApp
                     return;
                 }
 
+                int loggedIn = 0;
                 for (int i = 0; i < accounts.Count; i++)
                 {
                     string acc = accounts[i][0];
@@ -692,6 +693,7 @@ namespace AutoUpdateApp
                             if (winHandle != IntPtr.Zero && !gameProc.HasExited)
                             {
                                 loginSuccess = true;
+                                loggedIn++;
                                 gameWindows[accNum - 1] = winHandle;
                                 w.ReportProgress(0, "log:OK: Acc " + accNum + " (" + acc + ") da dang nhap thanh cong!");
                             }
@@ -723,7 +725,7 @@ namespace AutoUpdateApp
                     }
                 }
 
-                w.ReportProgress(0, "log:Hoan tat! Da dang nhap " + accounts.Count + " tai khoan.");
+                w.ReportProgress(0, "log:Hoan tat! Da dang nhap " + loggedIn + " tai khoan.");
             };
 
             worker.ProgressChanged += (s, ev) =>

@@ -94,6 +94,20 @@ namespace AutoUpdate.Tests
         }
 
         [Fact]
+        public void AutoLoginCountsOnlyTheAccountsThatLoggedIn()
+        {
+            File.WriteAllText(Game, "not a program");
+            File.WriteAllText(Accounts, "hero|secret\r\n");
+            using (var form = Launcher.Open())
+            {
+                Launcher.Click(form, "autoLogin");
+                Launcher.PumpUntil(() => form.Controls["log"].Text.Contains("Hoan tat!"));
+                Assert.Contains("Bo qua Acc 1 (hero) sau 3 lan thu.", form.Controls["log"].Text);
+                Assert.Contains("Hoan tat! Da dang nhap 0 tai khoan.", form.Controls["log"].Text);
+            }
+        }
+
+        [Fact]
         public void ChosenAccountsFileIsShownAgainAtStart()
         {
             File.WriteAllText(Accounts, "hero|secret\r\n");
