@@ -158,7 +158,7 @@ namespace AutoUpdateApp
                     Rectangle fill = new Rectangle(2, 2, fillW, r.Height - 4);
                     using (var fillPath = RoundedRect(fill.X, fill.Y, fill.Width, fill.Height, radius - 2))
                     {
-                        using (var brush = new LinearGradientBrush(fill, Color.FromArgb(255, 204, 0), Color.FromArgb(201, 162, 75), LinearGradientMode.Horizontal))
+                        using (var brush = new LinearGradientBrush(fill, goldHighlight, goldBorder, LinearGradientMode.Horizontal))
                         {
                             g.FillPath(brush, fillPath);
                         }
@@ -852,21 +852,21 @@ namespace AutoUpdateApp
             SuspendLayout();
             art = new AssetStore();
             var work = Screen.PrimaryScreen.WorkingArea;
-            designScale = requestedScale > 0 ? requestedScale : Math.Min(0.63492066f, Math.Min((work.Width - 24f) / 1575f, (work.Height - 36f) / 998f));
+            designScale = requestedScale > 0 ? requestedScale : Math.Min(0.63492066f, Math.Min((work.Width - 24f) / Handoff.Width, (work.Height - 36f) / Handoff.Height));
             AutoScaleMode = AutoScaleMode.None;
             FormBorderStyle = FormBorderStyle.None;
-            ClientSize = new Size((int)Math.Round(1575 * designScale), (int)Math.Round(998 * designScale));
+            ClientSize = new Size((int)Math.Round(Handoff.Width * designScale), (int)Math.Round(Handoff.Height * designScale));
             StartPosition = FormStartPosition.CenterScreen;
             Text = "Game Mẫu • Giang hồ hội ngộ";
             Name = "MainForm";
             DoubleBuffered = true;
             BackColor = Color.FromArgb(244, 240, 232);
             BackgroundImageLayout = ImageLayout.Stretch;
-            var source = new Bitmap(1575, 998);
+            var source = new Bitmap(Handoff.Width, Handoff.Height);
             using (var g = Graphics.FromImage(source))
             {
                 g.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                g.DrawImage(art.Get("assets/backgrounds/clean-background-1x.png"), 0, 0, 1575, 998);
+                g.DrawImage(art.Get("assets/backgrounds/clean-background-1x.png"), 0, 0, Handoff.Width, Handoff.Height);
                 foreach (var e in Handoff.Items)
                 {
                     if (e.Type == "Image" && e.Id != "background" && e.Id != "statusIcon") g.DrawImage(art.Get(e.Asset), e.X, e.Y, e.W, e.H);
