@@ -152,7 +152,7 @@ namespace AutoUpdateApp
 
             if (progressMax > 0 && progressValue > 0)
             {
-                int fillW = (int)((r.Width - 4) * ((double)progressValue / (double)progressMax));
+                int fillW = (int)((r.Width - 4) * ((double)progressValue / progressMax));
                 if (fillW > 0)
                 {
                     Rectangle fill = new Rectangle(2, 2, fillW, r.Height - 4);
@@ -166,7 +166,7 @@ namespace AutoUpdateApp
                 }
             }
 
-            int pct = progressMax > 0 ? (int)((double)progressValue / (double)progressMax * 100) : 0;
+            int pct = progressMax > 0 ? (int)((double)progressValue / progressMax * 100) : 0;
             string pctText = pct + "%";
             using (var f = new Font("Segoe UI", 8.5f, FontStyle.Bold))
             using (var sf = new StringFormat())
@@ -582,9 +582,8 @@ namespace AutoUpdateApp
             {
                 BackgroundWorker w = (BackgroundWorker)s;
                 string gamePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, gameExe);
-                bool gameFileExists = File.Exists(gamePath);
 
-                if (!gameFileExists)
+                if (!File.Exists(gamePath))
                 {
                     w.ReportProgress(0, "log:Khong tim thay " + gameExe);
                     return;
@@ -605,8 +604,8 @@ namespace AutoUpdateApp
                     {
                         if (retryCount > 0)
                         {
-                            w.ReportProgress(0, "status:Retry Acc " + accNum + "/" + accounts.Count + ": " + acc + " (lan " + (retryCount) + ")");
-                            w.ReportProgress(0, "log:Acc " + acc + " co ve offline, thu lai lan " + (retryCount) + "...");
+                            w.ReportProgress(0, "status:Retry Acc " + accNum + "/" + accounts.Count + ": " + acc + " (lan " + retryCount + ")");
+                            w.ReportProgress(0, "log:Acc " + acc + " co ve offline, thu lai lan " + retryCount + "...");
                         }
                         else
                         {
@@ -1066,7 +1065,7 @@ namespace AutoUpdateApp
                 string backupRoot = Path.Combine(root, "_update_backups", DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_" + Guid.NewGuid().ToString("N").Substring(0, 8));
                 int skipped = 0, failed = 0;
                 for (int i = 0; i < items.Count; i++) {
-                    DownloadProgress progress = null; currentPercent = 100 * i / items.Count;
+                    currentPercent = 100 * i / items.Count;
                     XmlNode item = items[i];
                     if (item["Path"] == null || item["Link"] == null) throw new IOException("Item thiếu Path hoặc Link.");
                     string path = item["Path"].InnerText;
@@ -1079,10 +1078,9 @@ namespace AutoUpdateApp
                     w.ReportProgress(currentPercent, "status:Đang kiểm tra " + Path.GetFileName(path));
                     try {
                         string destination = UpdateFiles.Resolve(root, path);
-                        ManifestMetadata expected = ManifestPolicy.ReadItem(item, strict); long expectedSize = expected.Size;
-                        string expectedSha = expected.SHA256; Uri relativeLink = new Uri(new Uri(baseUrl), item["Link"].InnerText.Replace('\\','/')); if (relativeLink.Scheme != "http" && relativeLink.Scheme != "https") throw new IOException("Giao thức tải không hợp lệ.");
-                        string src = relativeLink.AbsoluteUri;
-                        bool did = UpdateFiles.ApplySelected(src, destination, path, UpdateFiles.Resolve(backupRoot, path), expectedSize, expectedSha, progress = delegate (long got, long length) { if (length > 0) { int pct = (int)((100L * current + Math.Min(99L, 100L * got / length)) / total); if (pct != last) { last = pct; w.ReportProgress(pct); } } }, log, TransferPolicy.Default, strict);
+                        ManifestMetadata expected = ManifestPolicy.ReadItem(item, strict);
+                        Uri link = new Uri(new Uri(baseUrl), item["Link"].InnerText.Replace('\\','/')); if (link.Scheme != "http" && link.Scheme != "https") throw new IOException("Giao thức tải không hợp lệ.");
+                        bool did = UpdateFiles.ApplySelected(link.AbsoluteUri, destination, path, UpdateFiles.Resolve(backupRoot, path), expected.Size, expected.SHA256, delegate (long got, long length) { if (length > 0) { int pct = (int)((100L * current + Math.Min(99L, 100L * got / length)) / total); if (pct != last) { last = pct; w.ReportProgress(pct); } } }, log, TransferPolicy.Default, strict);
                         if (!did) skipped++;
                         currentPercent = 100 * (i + 1) / items.Count; log((did ? "OK: " : "Đã đúng bản, không tải lại: ") + path);
                     }
