@@ -11,7 +11,6 @@ namespace AutoUpdateApp
     using System.Runtime.InteropServices;
     using System.Windows.Forms;
     using System.Xml;
-    using System.Security.Cryptography;
 
     public class MainForm : Form
     {

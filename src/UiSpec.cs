@@ -1,9 +1,4 @@
-using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.IO.Compression;
-using System.Net.Sockets;
-using System.Windows.Forms;
 
 namespace AutoUpdateApp
 {
