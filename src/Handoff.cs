@@ -67,7 +67,7 @@ namespace AutoUpdateApp {
             // normal, hover, pressed, disabled, selected. Entries without button images keep five
             // empty strings so the length stays the same across the table.
             item0.Skins = new string[] { "", "", "", "", "" };
-            items[0] = (item0);
+            items[0] = item0;
             UiSpec item1 = new UiSpec();
             item1.Id = "brand";
             item1.Text = "Thanh Vân Online";
@@ -92,7 +92,7 @@ namespace AutoUpdateApp {
             item1.TextRect = System.Drawing.Rectangle.Empty;
             item1.ArrowRect = System.Drawing.Rectangle.Empty;
             item1.Skins = new string[] { "", "", "", "", "" };
-            items[1] = (item1);
+            items[1] = item1;
             UiSpec item2 = new UiSpec();
             item2.Id = "domain";
             // The same text appears inside the first row of each news view.
@@ -115,7 +115,7 @@ namespace AutoUpdateApp {
             item2.TextRect = System.Drawing.Rectangle.Empty;
             item2.ArrowRect = System.Drawing.Rectangle.Empty;
             item2.Skins = new string[] { "", "", "", "", "" };
-            items[2] = (item2);
+            items[2] = item2;
             UiSpec item3 = new UiSpec();
             item3.Id = "headline";
             // Text is set even though the entry is an image with its own Asset.
@@ -138,7 +138,7 @@ namespace AutoUpdateApp {
             item3.TextRect = System.Drawing.Rectangle.Empty;
             item3.ArrowRect = System.Drawing.Rectangle.Empty;
             item3.Skins = new string[] { "", "", "", "", "" };
-            items[3] = (item3);
+            items[3] = item3;
             UiSpec item4 = new UiSpec();
             item4.Id = "headlineAccent";
             item4.Text = "";
@@ -160,7 +160,7 @@ namespace AutoUpdateApp {
             item4.TextRect = System.Drawing.Rectangle.Empty;
             item4.ArrowRect = System.Drawing.Rectangle.Empty;
             item4.Skins = new string[] { "", "", "", "", "" };
-            items[4] = (item4);
+            items[4] = item4;
             UiSpec item5 = new UiSpec();
             item5.Id = "subtitle";
             item5.Text = "Một kiếm. Một giang hồ.";
@@ -182,7 +182,7 @@ namespace AutoUpdateApp {
             item5.TextRect = System.Drawing.Rectangle.Empty;
             item5.ArrowRect = System.Drawing.Rectangle.Empty;
             item5.Skins = new string[] { "", "", "", "", "" };
-            items[5] = (item5);
+            items[5] = item5;
             UiSpec item6 = new UiSpec();
             item6.Id = "headerRule";
             item6.Text = "";
@@ -206,7 +206,7 @@ namespace AutoUpdateApp {
             item6.TextRect = System.Drawing.Rectangle.Empty;
             item6.ArrowRect = System.Drawing.Rectangle.Empty;
             item6.Skins = new string[] { "", "", "", "", "" };
-            items[6] = (item6);
+            items[6] = item6;
             UiSpec item7 = new UiSpec();
             item7.Id = "home";
             item7.Text = "Trang chủ";
@@ -230,7 +230,7 @@ namespace AutoUpdateApp {
             item7.TextRect = System.Drawing.Rectangle.Empty;
             item7.ArrowRect = System.Drawing.Rectangle.Empty;
             item7.Skins = new string[] { "", "", "", "", "" };
-            items[7] = (item7);
+            items[7] = item7;
             UiSpec item8 = new UiSpec();
             item8.Id = "fixCrash";
             item8.Text = "Fix văng game";
@@ -252,7 +252,7 @@ namespace AutoUpdateApp {
             item8.TextRect = System.Drawing.Rectangle.Empty;
             item8.ArrowRect = System.Drawing.Rectangle.Empty;
             item8.Skins = new string[] { "", "", "", "", "" };
-            items[8] = (item8);
+            items[8] = item8;
             UiSpec item9 = new UiSpec();
             item9.Id = "minimize";
             item9.Text = "";
@@ -276,7 +276,7 @@ namespace AutoUpdateApp {
             item9.TextRect = System.Drawing.Rectangle.Empty;
             item9.ArrowRect = System.Drawing.Rectangle.Empty;
             item9.Skins = new string[] { "", "", "", "", "" };
-            items[9] = (item9);
+            items[9] = item9;
             UiSpec item10 = new UiSpec();
             item10.Id = "close";
             item10.Text = "";
@@ -300,7 +300,7 @@ namespace AutoUpdateApp {
             item10.TextRect = System.Drawing.Rectangle.Empty;
             item10.ArrowRect = System.Drawing.Rectangle.Empty;
             item10.Skins = new string[] { "", "", "", "", "" };
-            items[10] = (item10);
+            items[10] = item10;
             UiSpec item11 = new UiSpec();
             item11.Id = "readyCaption";
             item11.Text = "SẴN SÀNG HÀNH TẨU";
@@ -322,7 +322,7 @@ namespace AutoUpdateApp {
             item11.TextRect = System.Drawing.Rectangle.Empty;
             item11.ArrowRect = System.Drawing.Rectangle.Empty;
             item11.Skins = new string[] { "", "", "", "", "" };
-            items[11] = (item11);
+            items[11] = item11;
             UiSpec item12 = new UiSpec();
             item12.Id = "readyRule";
             item12.Text = "";
@@ -346,7 +346,7 @@ namespace AutoUpdateApp {
             item12.TextRect = System.Drawing.Rectangle.Empty;
             item12.ArrowRect = System.Drawing.Rectangle.Empty;
             item12.Skins = new string[] { "", "", "", "", "" };
-            items[12] = (item12);
+            items[12] = item12;
             UiSpec item13 = new UiSpec();
             item13.Id = "update";
             item13.Text = "Cập nhật game";
@@ -374,7 +374,7 @@ namespace AutoUpdateApp {
             // One image per state, in the order normal, hover, pressed, disabled, selected. The
             // same order must be kept in every Skins array.
             item13.Skins = new string[] { "assets/buttons/update-normal-1x.png", "assets/buttons/update-hover-1x.png", "assets/buttons/update-pressed-1x.png", "assets/buttons/update-disabled-1x.png", "assets/buttons/update-selected-1x.png" };
-            items[13] = (item13);
+            items[13] = item13;
             UiSpec item14 = new UiSpec();
             item14.Id = "launch";
             item14.Text = "Vào game";
@@ -398,7 +398,7 @@ namespace AutoUpdateApp {
             item14.TextRect = new System.Drawing.Rectangle(1260, 330, 235, 44);
             item14.ArrowRect = System.Drawing.Rectangle.Empty;
             item14.Skins = new string[] { "assets/buttons/launch-normal-1x.png", "assets/buttons/launch-hover-1x.png", "assets/buttons/launch-pressed-1x.png", "assets/buttons/launch-disabled-1x.png", "assets/buttons/launch-selected-1x.png" };
-            items[14] = (item14);
+            items[14] = item14;
             UiSpec item15 = new UiSpec();
             item15.Id = "resolutionLabel";
             item15.Text = "Độ phân giải";
@@ -420,7 +420,7 @@ namespace AutoUpdateApp {
             item15.TextRect = System.Drawing.Rectangle.Empty;
             item15.ArrowRect = System.Drawing.Rectangle.Empty;
             item15.Skins = new string[] { "", "", "", "", "" };
-            items[15] = (item15);
+            items[15] = item15;
             UiSpec item16 = new UiSpec();
             item16.Id = "resolutionTrack";
             item16.Text = "";
@@ -444,7 +444,7 @@ namespace AutoUpdateApp {
             item16.TextRect = System.Drawing.Rectangle.Empty;
             item16.ArrowRect = System.Drawing.Rectangle.Empty;
             item16.Skins = new string[] { "", "", "", "", "" };
-            items[16] = (item16);
+            items[16] = item16;
             UiSpec item17 = new UiSpec();
             item17.Id = "res1024";
             item17.Text = "1024 × 768";
@@ -467,7 +467,7 @@ namespace AutoUpdateApp {
             item17.TextRect = System.Drawing.Rectangle.Empty;
             item17.ArrowRect = System.Drawing.Rectangle.Empty;
             item17.Skins = new string[] { "", "", "", "", "" };
-            items[17] = (item17);
+            items[17] = item17;
             UiSpec item18 = new UiSpec();
             item18.Id = "res800";
             item18.Text = "800 × 600";
@@ -491,7 +491,7 @@ namespace AutoUpdateApp {
             item18.TextRect = System.Drawing.Rectangle.Empty;
             item18.ArrowRect = System.Drawing.Rectangle.Empty;
             item18.Skins = new string[] { "", "", "", "", "" };
-            items[18] = (item18);
+            items[18] = item18;
             UiSpec item19 = new UiSpec();
             item19.Id = "accountsLabel";
             // The label names four accounts, matching the four check boxes acc1 to acc4. Keep the
@@ -515,7 +515,7 @@ namespace AutoUpdateApp {
             item19.TextRect = System.Drawing.Rectangle.Empty;
             item19.ArrowRect = System.Drawing.Rectangle.Empty;
             item19.Skins = new string[] { "", "", "", "", "" };
-            items[19] = (item19);
+            items[19] = item19;
             UiSpec item20 = new UiSpec();
             item20.Id = "accountsPath";
             // Shown text is a file name, not a full path.
@@ -538,7 +538,7 @@ namespace AutoUpdateApp {
             item20.TextRect = System.Drawing.Rectangle.Empty;
             item20.ArrowRect = System.Drawing.Rectangle.Empty;
             item20.Skins = new string[] { "", "", "", "", "" };
-            items[20] = (item20);
+            items[20] = item20;
             UiSpec item21 = new UiSpec();
             item21.Id = "pathUnderline";
             item21.Text = "";
@@ -562,7 +562,7 @@ namespace AutoUpdateApp {
             item21.TextRect = System.Drawing.Rectangle.Empty;
             item21.ArrowRect = System.Drawing.Rectangle.Empty;
             item21.Skins = new string[] { "", "", "", "", "" };
-            items[21] = (item21);
+            items[21] = item21;
             UiSpec item22 = new UiSpec();
             item22.Id = "chooseFile";
             item22.Text = "Chọn file";
@@ -586,7 +586,7 @@ namespace AutoUpdateApp {
             item22.TextRect = new System.Drawing.Rectangle(1446, 566, 79, 27);
             item22.ArrowRect = System.Drawing.Rectangle.Empty;
             item22.Skins = new string[] { "", "", "", "", "" };
-            items[22] = (item22);
+            items[22] = item22;
             UiSpec item23 = new UiSpec();
             item23.Id = "autoLogin";
             item23.Text = "Auto Login Game";
@@ -609,7 +609,7 @@ namespace AutoUpdateApp {
             item23.ArrowRect = System.Drawing.Rectangle.Empty;
             // Skins follow the same five-state order as the main buttons.
             item23.Skins = new string[] { "assets/buttons/auto-login-normal-1x.png", "assets/buttons/auto-login-hover-1x.png", "assets/buttons/auto-login-pressed-1x.png", "assets/buttons/auto-login-disabled-1x.png", "assets/buttons/auto-login-selected-1x.png" };
-            items[23] = (item23);
+            items[23] = item23;
             UiSpec item24 = new UiSpec();
             item24.Id = "acc1";
             item24.Text = "Acc 1";
@@ -634,7 +634,7 @@ namespace AutoUpdateApp {
             item24.TextRect = System.Drawing.Rectangle.Empty;
             item24.ArrowRect = System.Drawing.Rectangle.Empty;
             item24.Skins = new string[] { "", "", "", "", "" };
-            items[24] = (item24);
+            items[24] = item24;
             UiSpec item25 = new UiSpec();
             item25.Id = "acc2";
             item25.Text = "Acc 2";
@@ -656,7 +656,7 @@ namespace AutoUpdateApp {
             item25.TextRect = System.Drawing.Rectangle.Empty;
             item25.ArrowRect = System.Drawing.Rectangle.Empty;
             item25.Skins = new string[] { "", "", "", "", "" };
-            items[25] = (item25);
+            items[25] = item25;
             UiSpec item26 = new UiSpec();
             item26.Id = "acc3";
             item26.Text = "Acc 3";
@@ -678,7 +678,7 @@ namespace AutoUpdateApp {
             item26.TextRect = System.Drawing.Rectangle.Empty;
             item26.ArrowRect = System.Drawing.Rectangle.Empty;
             item26.Skins = new string[] { "", "", "", "", "" };
-            items[26] = (item26);
+            items[26] = item26;
             UiSpec item27 = new UiSpec();
             item27.Id = "acc4";
             item27.Text = "Acc 4";
@@ -700,7 +700,7 @@ namespace AutoUpdateApp {
             item27.TextRect = System.Drawing.Rectangle.Empty;
             item27.ArrowRect = System.Drawing.Rectangle.Empty;
             item27.Skins = new string[] { "", "", "", "", "" };
-            items[27] = (item27);
+            items[27] = item27;
             UiSpec item28 = new UiSpec();
             item28.Id = "actionsRule";
             item28.Text = "";
@@ -722,7 +722,7 @@ namespace AutoUpdateApp {
             item28.TextRect = System.Drawing.Rectangle.Empty;
             item28.ArrowRect = System.Drawing.Rectangle.Empty;
             item28.Skins = new string[] { "", "", "", "", "" };
-            items[28] = (item28);
+            items[28] = item28;
             UiSpec item29 = new UiSpec();
             item29.Id = "killAll";
             item29.Text = "Tắt All Game";
@@ -746,7 +746,7 @@ namespace AutoUpdateApp {
             item29.TextRect = new System.Drawing.Rectangle(1110, 781, 165, 30);
             item29.ArrowRect = System.Drawing.Rectangle.Empty;
             item29.Skins = new string[] { "", "", "", "", "" };
-            items[29] = (item29);
+            items[29] = item29;
             UiSpec item30 = new UiSpec();
             item30.Id = "exit";
             item30.Text = "Thoát";
@@ -770,7 +770,7 @@ namespace AutoUpdateApp {
             item30.TextRect = new System.Drawing.Rectangle(1454, 781, 68, 30);
             item30.ArrowRect = System.Drawing.Rectangle.Empty;
             item30.Skins = new string[] { "", "", "", "", "" };
-            items[30] = (item30);
+            items[30] = item30;
             UiSpec item31 = new UiSpec();
             item31.Id = "tab_news";
             item31.Text = "Tin tức";
@@ -793,7 +793,7 @@ namespace AutoUpdateApp {
             item31.TextRect = System.Drawing.Rectangle.Empty;
             item31.ArrowRect = System.Drawing.Rectangle.Empty;
             item31.Skins = new string[] { "", "", "", "", "" };
-            items[31] = (item31);
+            items[31] = item31;
             UiSpec item32 = new UiSpec();
             item32.Id = "tab_events";
             item32.Text = "Sự kiện";
@@ -815,7 +815,7 @@ namespace AutoUpdateApp {
             item32.TextRect = System.Drawing.Rectangle.Empty;
             item32.ArrowRect = System.Drawing.Rectangle.Empty;
             item32.Skins = new string[] { "", "", "", "", "" };
-            items[32] = (item32);
+            items[32] = item32;
             UiSpec item33 = new UiSpec();
             item33.Id = "tab_guides";
             item33.Text = "Hướng dẫn";
@@ -837,7 +837,7 @@ namespace AutoUpdateApp {
             item33.TextRect = System.Drawing.Rectangle.Empty;
             item33.ArrowRect = System.Drawing.Rectangle.Empty;
             item33.Skins = new string[] { "", "", "", "", "" };
-            items[33] = (item33);
+            items[33] = item33;
             UiSpec item34 = new UiSpec();
             item34.Id = "newsRule";
             item34.Text = "";
@@ -861,7 +861,7 @@ namespace AutoUpdateApp {
             item34.TextRect = System.Drawing.Rectangle.Empty;
             item34.ArrowRect = System.Drawing.Rectangle.Empty;
             item34.Skins = new string[] { "", "", "", "", "" };
-            items[34] = (item34);
+            items[34] = item34;
             UiSpec item35 = new UiSpec();
             item35.Id = "newsRow1";
             item35.Text = "Nội dung từ thanhvan.example";
@@ -889,7 +889,7 @@ namespace AutoUpdateApp {
             // 900.
             item35.ArrowRect = new System.Drawing.Rectangle(950, 687, 16, 22);
             item35.Skins = new string[] { "", "", "", "", "" };
-            items[35] = (item35);
+            items[35] = item35;
             UiSpec item36 = new UiSpec();
             item36.Id = "newsRow2";
             item36.Text = "Xem thông tin mới trên website";
@@ -913,7 +913,7 @@ namespace AutoUpdateApp {
             item36.TextRect = new System.Drawing.Rectangle(140, 752, 760, 33);
             item36.ArrowRect = new System.Drawing.Rectangle(950, 757, 16, 22);
             item36.Skins = new string[] { "", "", "", "", "" };
-            items[36] = (item36);
+            items[36] = item36;
             UiSpec item37 = new UiSpec();
             item37.Id = "eventsRow1";
             item37.Text = "Nội dung từ thanhvan.example";
@@ -937,7 +937,7 @@ namespace AutoUpdateApp {
             item37.TextRect = new System.Drawing.Rectangle(140, 682, 760, 33);
             item37.ArrowRect = new System.Drawing.Rectangle(950, 687, 16, 22);
             item37.Skins = new string[] { "", "", "", "", "" };
-            items[37] = (item37);
+            items[37] = item37;
             UiSpec item38 = new UiSpec();
             item38.Id = "eventsRow2";
             item38.Text = "Xem thông tin mới trên website";
@@ -959,7 +959,7 @@ namespace AutoUpdateApp {
             item38.TextRect = new System.Drawing.Rectangle(140, 752, 760, 33);
             item38.ArrowRect = new System.Drawing.Rectangle(950, 757, 16, 22);
             item38.Skins = new string[] { "", "", "", "", "" };
-            items[38] = (item38);
+            items[38] = item38;
             UiSpec item39 = new UiSpec();
             item39.Id = "guidesRow1";
             item39.Text = "Nội dung từ thanhvan.example";
@@ -982,7 +982,7 @@ namespace AutoUpdateApp {
             item39.TextRect = new System.Drawing.Rectangle(140, 682, 760, 33);
             item39.ArrowRect = new System.Drawing.Rectangle(950, 687, 16, 22);
             item39.Skins = new string[] { "", "", "", "", "" };
-            items[39] = (item39);
+            items[39] = item39;
             UiSpec item40 = new UiSpec();
             item40.Id = "guidesRow2";
             item40.Text = "Xem thông tin mới trên website";
@@ -1004,7 +1004,7 @@ namespace AutoUpdateApp {
             item40.TextRect = new System.Drawing.Rectangle(140, 752, 760, 33);
             item40.ArrowRect = new System.Drawing.Rectangle(950, 757, 16, 22);
             item40.Skins = new string[] { "", "", "", "", "" };
-            items[40] = (item40);
+            items[40] = item40;
             UiSpec item41 = new UiSpec();
             item41.Id = "newsIllustrationNote";
             item41.Text = "Nội dung minh họa";
@@ -1027,7 +1027,7 @@ namespace AutoUpdateApp {
             item41.TextRect = System.Drawing.Rectangle.Empty;
             item41.ArrowRect = System.Drawing.Rectangle.Empty;
             item41.Skins = new string[] { "", "", "", "", "" };
-            items[41] = (item41);
+            items[41] = item41;
             UiSpec item42 = new UiSpec();
             item42.Id = "footerRule";
             item42.Text = "";
@@ -1050,7 +1050,7 @@ namespace AutoUpdateApp {
             item42.TextRect = System.Drawing.Rectangle.Empty;
             item42.ArrowRect = System.Drawing.Rectangle.Empty;
             item42.Skins = new string[] { "", "", "", "", "" };
-            items[42] = (item42);
+            items[42] = item42;
             UiSpec item43 = new UiSpec();
             item43.Id = "statusIcon";
             item43.Text = "";
@@ -1073,7 +1073,7 @@ namespace AutoUpdateApp {
             item43.TextRect = System.Drawing.Rectangle.Empty;
             item43.ArrowRect = System.Drawing.Rectangle.Empty;
             item43.Skins = new string[] { "", "", "", "", "" };
-            items[43] = (item43);
+            items[43] = item43;
             UiSpec item44 = new UiSpec();
             item44.Id = "status";
             item44.Text = "Cập nhật hoàn tất";
@@ -1097,7 +1097,7 @@ namespace AutoUpdateApp {
             item44.TextRect = System.Drawing.Rectangle.Empty;
             item44.ArrowRect = System.Drawing.Rectangle.Empty;
             item44.Skins = new string[] { "", "", "", "", "" };
-            items[44] = (item44);
+            items[44] = item44;
             UiSpec item45 = new UiSpec();
             item45.Id = "progress";
             item45.Text = "";
@@ -1121,7 +1121,7 @@ namespace AutoUpdateApp {
             item45.TextRect = System.Drawing.Rectangle.Empty;
             item45.ArrowRect = System.Drawing.Rectangle.Empty;
             item45.Skins = new string[] { "", "", "", "", "" };
-            items[45] = (item45);
+            items[45] = item45;
             UiSpec item46 = new UiSpec();
             item46.Id = "percent";
             // Sample values only. The text and the bar are expected to change as an update runs.
@@ -1144,7 +1144,7 @@ namespace AutoUpdateApp {
             item46.TextRect = System.Drawing.Rectangle.Empty;
             item46.ArrowRect = System.Drawing.Rectangle.Empty;
             item46.Skins = new string[] { "", "", "", "", "" };
-            items[46] = (item46);
+            items[46] = item46;
             UiSpec item47 = new UiSpec();
             item47.Id = "log";
             // The text holds an embedded newline, so the log shows two lines. At 15 px that is
@@ -1169,7 +1169,7 @@ namespace AutoUpdateApp {
             item47.TextRect = System.Drawing.Rectangle.Empty;
             item47.ArrowRect = System.Drawing.Rectangle.Empty;
             item47.Skins = new string[] { "", "", "", "", "" };
-            items[47] = (item47);
+            items[47] = item47;
             UiSpec item48 = new UiSpec();
             item48.Id = "version";
             item48.Text = "Phiên bản 1.0";
@@ -1193,7 +1193,7 @@ namespace AutoUpdateApp {
             item48.ArrowRect = System.Drawing.Rectangle.Empty;
             item48.Skins = new string[] { "", "", "", "", "" };
             // Index 48 is the last slot, so the array size is 49.
-            items[48] = (item48);
+            items[48] = item48;
             return items;
         }
     }
